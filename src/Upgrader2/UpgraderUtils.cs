@@ -6,7 +6,6 @@ using Logging;
 using Microsoft.Win32;
 using Utilities;
 using Interfaces;
-using Interfaces.Resources;
 using TM1.Interfaces;
 
 namespace Upgrader2

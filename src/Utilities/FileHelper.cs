@@ -130,7 +130,7 @@ namespace Utilities
                 }
             }
 
-            var signature = StringUtils.FromHexStringToByteArray(signatureString);
+            var signature = ArrayUtils.FromHexEncoded(signatureString);
 
             using (var rsa = new RSACryptoServiceProvider(1024))
             {

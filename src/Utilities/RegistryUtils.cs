@@ -1,0 +1,12 @@
+using Microsoft.Win32;
+
+namespace Utilities
+{
+    public static class RegistryUtils
+    {
+        public static void FlushRegistry(RegistryKey key)
+        {
+            key.Flush();
+        }
+    }
+}
