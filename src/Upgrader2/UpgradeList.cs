@@ -473,7 +473,7 @@ namespace Upgrader2
         // copy a few files every time it is called
         public bool ContinueCopyForInstall(IBackgroundProgress progress, bool throwOnStuck)
         {
-            if (_installFiles == null  || _installFiles.Count == 0 )
+            if (_installFiles == null)
             {
                 progress.OnProgress("Preparing to install to " + Folders.ProgramRootUpdates, 0);
 
@@ -957,9 +957,7 @@ namespace Upgrader2
 
         public string ToXml()
         {
-            // Paths are written without XML escaping, so a path containing a quote or ampersand
-            // would not read back.
-            return $"<{XmlNodeName} s=\"{Source.FullName}\" d=\"{Destination}\" />";
+            return $"<{XmlNodeName} s=\"{System.Security.SecurityElement.Escape(Source.FullName)}\" d=\"{System.Security.SecurityElement.Escape(Destination)}\" />";
         }
     }
 }

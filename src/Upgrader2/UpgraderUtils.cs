@@ -91,7 +91,7 @@ namespace Upgrader2
             }
 
             // sort the results with highest version first
-            result.Sort();
+            result.Sort((a, b) => b.CompareTo(a));
 
             return result;
         }

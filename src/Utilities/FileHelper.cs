@@ -34,7 +34,7 @@ namespace Utilities
 
         public static string GetExecutingAssemblyPath()
         {
-            return Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().GetName().CodeBase);
+            return Path.GetDirectoryName(new Uri(System.Reflection.Assembly.GetExecutingAssembly().GetName().CodeBase).LocalPath);
         }
 
         public static byte[] ReadAllBytes(string fn)
@@ -226,7 +226,7 @@ namespace Utilities
                 }
                 catch
                 {
-                    if (attemptCount > 3)
+                    if (attemptCount >= 3)
                         throw;
                     Thread.Sleep(20);
                 }
@@ -254,7 +254,7 @@ namespace Utilities
                 val = sr.ReadToEnd();
             }
 
-            var words = val.Split('\r');
+            var words = val.Split('\r', '\n');
             if (words.Length < 1)
                 return DateTime.MinValue;
 
