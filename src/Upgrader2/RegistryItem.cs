@@ -1,7 +1,6 @@
 using System;
 using System.Xml;
 using Microsoft.Win32;
-using Utilities;
 
 namespace Upgrader2
 {
@@ -61,12 +60,7 @@ namespace Upgrader2
 			}
 			RegistryKey key = split < 0 ? root : root.CreateSubKey (Key.Substring (split + 1));
 
-			object value = Value;
-			if (Kind == RegistryValueKind.Binary)
-				value = ArrayUtils.FromHexEncoded (Value);
-			else if (Kind == RegistryValueKind.MultiString)
-				value = Value.Split ('\n');
-			key.SetValue (Name, value, Kind);
+			key.SetValue (Name, Value, Kind);
 			return key;
 		}
 	}
