@@ -7,7 +7,6 @@
 #include <sys/statvfs.h>
 
 #define FILE_ATTRIBUTE_READONLY 0x00000001u
-#define FILE_ATTRIBUTE_DIRECTORY 0x00000010u
 #define FILE_ATTRIBUTE_INROM 0x00000040u
 #define FILE_ATTRIBUTE_NORMAL 0x00000080u
 #define INVALID_FILE_ATTRIBUTES 0xFFFFFFFFu
@@ -41,13 +40,10 @@ unsigned int GetFileAttributes(const char *fileName)
 {
     char path[PATH_MAX];
     struct stat st;
-    unsigned int attributes = 0;
     to_unix_path(fileName, path);
     if (stat(path, &st) != 0)
         return INVALID_FILE_ATTRIBUTES;
-    if (S_ISDIR(st.st_mode))
-        attributes |= FILE_ATTRIBUTE_DIRECTORY;
     if ((st.st_mode & (S_IWUSR | S_IWGRP | S_IWOTH)) == 0)
-        attributes |= FILE_ATTRIBUTE_READONLY | FILE_ATTRIBUTE_INROM;
-    return attributes ? attributes : FILE_ATTRIBUTE_NORMAL;
+        return FILE_ATTRIBUTE_READONLY | FILE_ATTRIBUTE_INROM;
+    return FILE_ATTRIBUTE_NORMAL;
 }
