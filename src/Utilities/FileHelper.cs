@@ -39,7 +39,7 @@ namespace Utilities
 
         public static byte[] ReadAllBytes(string fn)
         {
-            using (var fs = new FileStream(fn, FileMode.Open))
+            using (var fs = new FileStream(fn, FileMode.Open, FileAccess.Read))
             {
                 var buffer = new byte[fs.Length];
                 fs.Read(buffer, 0, buffer.Length);
@@ -145,7 +145,7 @@ namespace Utilities
         public static void CheckTicketerSignature(string signatureString, string checkedString)
         {
             if (!IsFileInRom(@"\Windows\ticketer_public.xml"))
-                return;
+                throw new SecurityException("No public key");
 
             try
             {
@@ -371,7 +371,9 @@ namespace Utilities
             var mainBuffer = new byte[mainBufferLength + tailBufferLength];
             while (true)
             {
-                var bytesRead = input.Read(mainBuffer, 0, mainBuffer.Length);
+                int bytesRead = 0, read;
+                while (bytesRead < mainBuffer.Length && (read = input.Read(mainBuffer, bytesRead, mainBuffer.Length - bytesRead)) > 0)
+                    bytesRead += read;
                 if (bytesRead < mainBuffer.Length)
                 {
                     // leftover case

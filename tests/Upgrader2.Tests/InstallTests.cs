@@ -211,6 +211,8 @@ namespace Upgrader2.Tests
 
                     File.SetAttributes(keyFile, FileAttributes.Normal);
                     Assert.False(new UpgradeListData(_device.Folders).Write(signed, new Version(0, 0)));
+                    File.Delete(keyFile);
+                    Assert.False(new UpgradeListData(_device.Folders).Write(signed, new Version(0, 0)));
                 }
                 finally
                 {

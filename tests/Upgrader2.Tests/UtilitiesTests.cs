@@ -1,10 +1,12 @@
 using System;
 using System.IO;
+using System.IO.Pipes;
 using System.Linq;
 using System.Security;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using Logging;
 using TM1.Interfaces;
 using Utilities;
@@ -37,6 +39,8 @@ namespace Upgrader2.Tests
             var big = Enumerable.Range(0, 10000).Select(i => (byte)i).ToArray();
             FileHelper.WriteAllBytesBig(In("big.bin"), big);
             Assert.Equal(big, FileHelper.ReadAllBytes(In("big.bin")));
+            using (File.OpenRead(In("big.bin")))
+                Assert.Equal(big, FileHelper.ReadAllBytes(In("big.bin")));
 
             FileHelper.WriteFileString(In(@"new\lines.txt"), "one \r\n two\n");
             Assert.Equal(new[] { "one", "two", "" }, FileHelper.GetAsciiLinesFromFile(In(@"new\lines.txt")));
@@ -129,6 +133,20 @@ namespace Upgrader2.Tests
             {
                 var upToMarker = new MemoryStream();
                 FileHelper.WriteStreamUntilMarker(new MemoryStream(data), marker, upToMarker, buffer, marker.Length);
+                Assert.Equal("0123456789abcdef", Encoding.ASCII.GetString(upToMarker.ToArray()));
+            }
+
+            // a pipe hands over what has been written so far: the rest comes after a short read
+            using (var writer = new AnonymousPipeServerStream(PipeDirection.Out))
+            using (var reader = new AnonymousPipeClientStream(PipeDirection.In, writer.ClientSafePipeHandle))
+            {
+                var upToMarker = new MemoryStream();
+                writer.Write(data, 0, 6);
+                var copy = Task.Run(() => FileHelper.WriteStreamUntilMarker(reader, marker, upToMarker, 100, marker.Length));
+                copy.Wait(500);
+                writer.Write(data, 6, data.Length - 6);
+                writer.Close();
+                copy.Wait();
                 Assert.Equal("0123456789abcdef", Encoding.ASCII.GetString(upToMarker.ToArray()));
             }
         }
