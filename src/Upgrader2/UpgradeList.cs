@@ -714,7 +714,8 @@ namespace Upgrader2
         public void FinishInstallation( IBackgroundProgress progress, Interfaces.Device.OsVersion os)
         {
             // Calc list of files to copy
-            CalculateFilesToCopyToIntel();
+            if (!CalculateFilesToCopyToIntel())
+                throw new Exception("Install failed");
 
             // now remove any files that are in the current version listed to be removed
             RemoveOutdatedProgramFiles();
@@ -740,11 +741,13 @@ namespace Upgrader2
         }
 
         /// <summary>
-        /// Files already at the destination are overwritten; the destination folders are not
-        /// created here, so each must already exist.
+        /// Files already at the destination are overwritten; missing destination folders are
+        /// created.
         /// </summary>
         private void MoveFolderContents(DirectoryInfo source, string destination)
         {
+            Directory.CreateDirectory(destination);
+
             // move files in source directly to destination
             foreach (var file in source.GetFiles())
             {

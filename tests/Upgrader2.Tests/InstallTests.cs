@@ -148,6 +148,7 @@ namespace Upgrader2.Tests
             TestDevice.Write(Program("obsolete.dll"), "obsolete");
             var files = _device.Entry("changed.dll", "new") + _device.Entry("same.dll", "same") + "<file action=\"Delete\">obsolete.dll</file>" + Installer();
             _device.Stage(DownloadedList(files));
+            TestDevice.Write(Staged(Path.Combine("hw", "board.bin")), "board");
 
             var list = new UpgraderUtils(_device.Folders).GetUpgradeListAvailableForInstallation();
             list.FinishInstallation(_device, OsVersion.Unknown);
@@ -155,8 +156,21 @@ namespace Upgrader2.Tests
             Assert.Equal("new", File.ReadAllText(Program("changed.dll")));
             Assert.Equal("same", File.ReadAllText(Program("same.dll")));
             Assert.False(File.Exists(Program("obsolete.dll")));
+            Assert.Equal("board", File.ReadAllText(Program(Path.Combine("hw", "board.bin"))));
             Assert.Empty(Directory.GetFiles(Staged("")));
             Assert.True(list.IsInstalled());
+        }
+
+        [Fact]
+        public void FinishInstallationStopsBeforeTouchingTheProgramWhenTheInstallerCopyFails()
+        {
+            TestDevice.Write(Program("obsolete.dll"), "obsolete");
+            var list = DownloadedList("<file action=\"Delete\">obsolete.dll</file>" + Installer());
+            list.PreInstall(_device, true);
+            File.WriteAllText(Path.Combine(list.Folder, "FinalInstaller.exe"), "evil");
+
+            Assert.Throws<Exception>(() => list.FinishInstallation(_device, OsVersion.Unknown));
+            Assert.True(File.Exists(Program("obsolete.dll")));
         }
 
         private UpgradeList DownloadedList(string files)
