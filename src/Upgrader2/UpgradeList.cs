@@ -623,12 +623,14 @@ namespace Upgrader2
                 // this materially helps resilience in a reboot
                 if (file.Action == UpgradeFile.Actions.Install)
                 {
-                    InstallCab(Path.Combine(downloadFolder, file.Name));
+                    if (!InstallCab(Path.Combine(downloadFolder, file.Name)))
+                        return false;
                 }
 
                 if (file.Action == UpgradeFile.Actions.Run)
                 {
-                    Run(Path.Combine(downloadFolder, file.Name));
+                    if (!Run(Path.Combine(downloadFolder, file.Name)))
+                        return false;
                 }
             }
 

@@ -215,6 +215,10 @@ namespace Upgrader2
             if (Directory.Exists(folder))
                 Directory.Delete(folder, true);
 
+            // a list that failed before its version was read has nothing more to remove
+            if (TheVersion == null)
+                return;
+
             folder = Path.Combine(Folders.ProgramRootUpdates, TheVersion.ToString());
             if (Directory.Exists(folder))
                 Directory.Delete(folder, true);

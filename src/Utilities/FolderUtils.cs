@@ -18,7 +18,8 @@ namespace Utilities
             try
             {
                 ulong available, total;
-                GetDiskFreeSpaceEx(folder, out available, out total, out free);
+                if (!GetDiskFreeSpaceEx(folder, out available, out total, out free))
+                    return -999;
             }
             catch
             {
