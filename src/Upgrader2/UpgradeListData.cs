@@ -57,10 +57,10 @@ namespace Upgrader2
             {
                 Read();
             }
-            catch (Exception exPart)
+            catch (Exception ex)
             {
                 // If we can't Read the file then delete and let us go again
-                Log.Error("Problem with upgrade " + fullFn + " - deleting", exPart);
+                Log.Error("Problem with upgrade " + fullFn + " - deleting", ex);
                 Remove();
                 throw;
             }

@@ -108,11 +108,11 @@ namespace Upgrader2
             // return the folder of the newest one that is newer than the current version
             Version current = new Version(currentVersion);
             Log.Debug("START looking for BSP update for " + Folders.HwFilter + ", current " + current);
-            foreach (var param in files.OrderByDescending(d => d.TheVersion))
+            foreach (var upgrade in files.OrderByDescending(d => d.TheVersion))
             {
-                if (param.TheVersion.CompareTo(current) > 0)
+                if (upgrade.TheVersion.CompareTo(current) > 0)
                 {
-                    return param.Folder;
+                    return upgrade.Folder;
                 }
             }
 

@@ -166,8 +166,8 @@ namespace Utilities
 
             CheckTicketerSignature(manifestDoc.SelectSingleNode("filelistSecure/meta/filelist_hash_enc").InnerXml, manifestDoc.SelectSingleNode("filelistSecure/fileList").OuterXml);
 
-            var hashNode = manifestDoc.SelectNodes("filelistSecure/fileList/file");
-            foreach (XmlNode node in hashNode)
+            var fileNodes = manifestDoc.SelectNodes("filelistSecure/fileList/file");
+            foreach (XmlNode node in fileNodes)
             {
                 var fn = node.InnerText;
 

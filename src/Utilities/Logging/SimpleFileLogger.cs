@@ -76,9 +76,9 @@ namespace Utilities.Logging
             WriteDebug(string.Format(message, vals));
         }
 
-        public void Debug(Exception message)
+        public void Debug(Exception exception)
         {
-            WriteDebug(("" + message));
+            WriteDebug("" + exception);
         }
 
         public void Debug(string message, Exception ex)
