@@ -114,9 +114,8 @@ namespace Upgrader2
 				}
 			}
 
-			string computedHash = ComputeHash (fn);
-			ComputedHash = computedHash;
-			if (!computedHash.Equals (Hash)) {
+			ComputedHash = ComputeHash (fn);
+			if (!ComputedHash.Equals (Hash)) {
 				Log.Debug ("Bad hash on file " + Name + " computed: " + ComputedHash + " expected: " + Hash);
 
                  SaveForInvestigation(fn);

@@ -611,11 +611,10 @@ namespace Upgrader2
 
                     if (file.Action == UpgradeFile.Actions.Delete)
                     {
-                        string fileName = file.FullName;
-                        if (File.Exists(fileName))
+                        if (File.Exists(file.FullName))
                         {
                             Log.Debug("Deleting file " + file.FullName);
-                            File.Delete(fileName);
+                            File.Delete(file.FullName);
                         }
                     }
                 }

@@ -165,8 +165,7 @@ namespace Upgrader2
                 FileHelper.CheckTicketerSignature(outerSignature, node.InnerXml);
             }
 
-            var childNodes = node.ChildNodes;
-            foreach (XmlNode n in childNodes)
+            foreach (XmlNode n in node.ChildNodes)
             {
                 string nodeName = n.LocalName;
                 if (nodeName.Equals("fileList", StringComparison.OrdinalIgnoreCase))

@@ -190,8 +190,7 @@ namespace Utilities
 
         public static long GetFileSize(string fn)
         {
-            var fi = new FileInfo(fn);
-            return fi.Length;
+            return new FileInfo(fn).Length;
         }
 
         public static string PathCombine(params string[] pathes)
@@ -260,8 +259,7 @@ namespace Utilities
 
             try
             {
-                var dt = DateTime.ParseExact(words[0], PERSISTED_DATE_FORMAT, null);
-                return dt;
+                return DateTime.ParseExact(words[0], PERSISTED_DATE_FORMAT, null);
             }
             catch
             {
@@ -487,8 +485,7 @@ namespace Utilities
 
         public static Version GetFileVersion(string fullfn)
         {
-            var info = NativeFile.GetFileInfo(fullfn);
-            return info.Version;
+            return NativeFile.GetFileInfo(fullfn).Version;
         }
     }
 }
